@@ -176,7 +176,7 @@ namespace EvenMoreSpace
                 return;
             }
             _delayedVisualRepairScheduled = true;
-            EvenMoreSpacePlugin.Instance.StartCoroutine(DelayedVisualRepairRoutine());
+            EvenMoreSpacePlugin.Instance.StartCoroutine(RunDelayedConnectorVisualRepair());
         }
 
         private static IEnumerator DelayedVisualRepairRoutine()
