@@ -36,6 +36,61 @@ namespace EvenMoreSpace.Tests
         protected EvenMoreSpacePlugin Plugin { get; private set; }
         protected string Log { get { return _log.ToString(); } }
 
+        /// <summary>Writes config entries ("[Section]" and "Key = value" lines) before loading.</summary>
+        protected void WriteConfig(params string[] lines)
+        {
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllLines(Path.Combine(ConfigFolder, EvenMoreSpacePlugin.PluginGuid + ".cfg"), lines);
+        }
+
+        /// <summary>A save that has Woolhaven with every vanilla plot bought.</summary>
+        protected static void GiveWoolhavenWithAllPlots()
+        {
+            DataManager.Instance.MAJOR_DLC = true;
+            DataManager.Instance.YngyaOffering = 2;
+            DataManager.Instance.OnboardedBaseExpansion = true;
+            DataManager.Instance.LandPurchased = 3;
+        }
+
+        protected static Interaction_PurchaseLand PersistentMole
+        {
+            get { return GameObject.Find("EvenMoreSpace Persistent Mole").GetComponent<Interaction_PurchaseLand>(); }
+        }
+
+        internal static FreeExpansionInteraction Cairn
+        {
+            get
+            {
+                GameObject cairn = GameObject.Find("EvenMoreSpace Base Expansion Cairn");
+                return cairn != null ? cairn.GetComponent<FreeExpansionInteraction>() : null;
+            }
+        }
+
+        /// <summary>The player uses an interaction, and the game runs on for a few seconds.</summary>
+        protected static void Use(Interaction interaction, float seconds = 2f)
+        {
+            interaction.OnInteract(BaseScene.Player);
+            StandInEngine.Run(seconds);
+        }
+
+        /// <summary>Whether a world point lies inside the room outline (path 0).</summary>
+        protected static bool InRoom(float x, float y)
+        {
+            Vector2[] path = RoomCollider.GetPath(0);
+            bool inside = false;
+            for (int i = 0, j = path.Length - 1; i < path.Length; j = i++)
+            {
+                if ((path[i].y > y) != (path[j].y > y) && x < (path[j].x - path[i].x) * (y - path[i].y) / (path[j].y - path[i].y) + path[i].x)
+                    inside = !inside;
+            }
+            return inside;
+        }
+
+        protected static int Count(StructureBrain.TYPES type)
+        {
+            return StructureManager.GetAllStructuresOfType(type, true, true).Count;
+        }
+
         protected void LoadPlugin()
         {
             Plugin = Chainloader.LoadPlugin<EvenMoreSpacePlugin>();
