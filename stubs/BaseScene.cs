@@ -47,6 +47,13 @@ public static class BaseScene
         StandInEngine.Step();
     }
 
+    /// <summary>Leaves the base and comes back to it, as the game does on a scene change.</summary>
+    public static void Reload()
+    {
+        StandInEngine.UnloadScene();
+        Load();
+    }
+
     private static GameObject Child(string name, Transform parent, Vector3 position)
     {
         GameObject go = new GameObject(name);
@@ -118,11 +125,13 @@ public static class BaseScene
         PolygonCollider2D groundValidation = Collider(Child("Ground Validation", baseRoot.transform, Vector3.zero), roomPath);
         biome.SetUp(room, groundValidation);
 
-        // Village scenery at the bottom edge, where the first extra plot opens.
+        // Village scenery at the room's bottom edge, where the first DLC-free plot opens.
         GameObject scenery = new GameObject("Village Scenery");
         Sprite("Tree (4)", scenery.transform, new Vector3(0f, -17f, 0f), 2f, 3f);
         Sprite("Grass Tuft (2)", scenery.transform, new Vector3(6f, -24f, 0f), 1f, 1f);
         Sprite("Lantern Post", scenery.transform, new Vector3(-1f, -16f, 0f), 0.5f, 1.5f);
+        // And at the bottom of the first Woolhaven plot, where the first extra row opens.
+        Sprite("Bush (5)", scenery.transform, new Vector3(2f, -31f, 0f), 1.5f, 1f);
 
         GameObject locationObject = new GameObject("Base Location");
         BaseLocationManager location = locationObject.AddComponent<BaseLocationManager>();
@@ -151,10 +160,10 @@ public static class BaseScene
             land.SetActive(false);
         }
 
-        // Backdrop trees stand beside the left plot only, so the right flank is mirrored.
-        Transform backdrop = Child("Backdrop", slots[1].Land.transform, Vector3.zero).transform;
+        // Backdrop trees stand on the left of the first plot only, so the right flank is mirrored.
+        Transform backdrop = Child("Backdrop", slots[0].Land.transform, Vector3.zero).transform;
         for (int i = 0; i < 8; i++)
-            Sprite("Tree Big (" + i + ")", backdrop, new Vector3(-34f - (i % 2) * 3f, -29f + i * 1.8f, 0f), 2f, 3f);
+            Sprite("Tree Big (" + i + ")", backdrop, new Vector3(-13f - (i % 2) * 2f, -29f + i * 1.8f, 0f), 2f, 3f);
 
         Shape("Land Sprite Shape", slots[slots.Length - 1].Land.transform, RectPath(new Rect(-30f, -30f, 80f, 15.5f)), "Ground");
 

@@ -61,12 +61,13 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         /// <summary>
-        /// Loads a plug-in as the chainloader does: a GameObject of its own with the plug-in on
-        /// it, so Unity runs its Awake at once.
+        /// Loads a plug-in as the chainloader does: a GameObject of its own, kept through scene
+        /// loads, with the plug-in on it, so Unity runs its Awake at once.
         /// </summary>
         public static T LoadPlugin<T>() where T : BaseUnityPlugin
         {
             GameObject manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             return manager.AddComponent<T>();
         }
     }

@@ -39,6 +39,13 @@ namespace UnityEngine
             if (!IsNull(target)) StandInEngine.PendingDestroy.Add(target);
         }
 
+        /// <summary>Keeps a root object alive through StandInEngine.UnloadScene.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target is Component c ? c.gameObject : target as GameObject;
+            if (go != null) go.KeptOnLoad = true;
+        }
+
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original is GameObject go) return (T)(Object)GameObject.Clone(go);
@@ -72,6 +79,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
+        internal bool KeptOnLoad;
         private bool _activeSelf = true;
 
         public GameObject() : this("New Game Object") { }
@@ -526,7 +534,15 @@ namespace UnityEngine
             if (go.transform.parent != null) go.transform.parent.Children.Remove(go.transform);
         }
 
-        /// <summary>Destroys every object and clears coroutines, as a scene unload does.</summary>
+        /// <summary>Destroys the scene's objects, as loading another scene does.</summary>
+        public static void UnloadScene()
+        {
+            foreach (GameObject go in GameObjects.Where(g => g.transform.parent == null && !g.KeptOnLoad).ToList())
+                Object.Destroy(go);
+            FlushDestroys();
+        }
+
+        /// <summary>Destroys every object and coroutine, as quitting the game does.</summary>
         public static void UnloadAll()
         {
             foreach (GameObject go in GameObjects.Where(g => g.transform.parent == null).ToList())
