@@ -263,6 +263,9 @@ namespace EvenMoreSpace
         {
             // Preserve the vanilla payment/replace presentation before materializing an extra
             // plot. Only after it reaches that vanilla's completion branch do we route the work.
+            // This starts inside the OnInteract prefix, before vanilla's own body has begun the
+            // purchase, so one frame passes before the flag is read.
+            yield return null;
             while (original != null && original.IsPushedNotFinished)
                 yield return null;
             // The interaction was destroyed during the vanilla sequence. The flag is cleared so a
