@@ -32,6 +32,7 @@ public static class BaseScene
         TypeAndPlacementObjects.Entries.Clear();
         DataManager.Instance = new DataManager();
         SaveAndLoad.SAVE_SLOT = 0;
+        Random.InitState(1);
     }
 
     /// <summary>Builds the base and runs the game's load: grid, saved structures, room.</summary>

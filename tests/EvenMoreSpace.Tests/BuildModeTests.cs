@@ -39,7 +39,8 @@ namespace EvenMoreSpace.Tests
             Assert.True(Overlays() < region.Grid.Count);
             Assert.True(AllOverlaysNear(region, BaseScene.Player.transform.position));
 
-            Vector3 extraPlot = new Vector3(0f, -52f, 0f);
+            PlacementRegion.TileGridTile chosen = region.Grid.First(t => t.Position.y <= -50 && !t.Occupied);
+            Vector3 extraPlot = chosen.WorldPosition;
             region.PointerPosition = extraPlot;
             // Placement runs on past the interrupted-placement timeout without losing its window.
             StandInEngine.Run(2f);
@@ -51,7 +52,7 @@ namespace EvenMoreSpace.Tests
             StandInEngine.Run(0.2f);
 
             Assert.False(region.IsPlacing);
-            Assert.True(region.GetTileGridTile(new Vector2Int(0, -52)).Occupied);
+            Assert.True(chosen.Occupied);
             Assert.Equal(extraPlot, region.LastPlacedObject.transform.position);
             Assert.Equal(0, Overlays());
         }

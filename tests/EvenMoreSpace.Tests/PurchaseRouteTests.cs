@@ -80,7 +80,7 @@ namespace EvenMoreSpace.Tests
             Assert.Equal(500, Inventory.GetItemQuantity(InventoryItem.ITEM_TYPE.LOG));
             Assert.Equal(0, EvenMoreSpaceState.GetExtraSteps());
             Assert.Equal(outline, RoomCollider.GetPath(0));
-            Assert.Equal(BaseScene.Player.CURRENT_STATE, StateMachine.State.Idle);
+            Assert.Equal(StateMachine.State.Idle, BaseScene.Player.CURRENT_STATE);
         }
 
         [Fact]

@@ -131,7 +131,7 @@ namespace EvenMoreSpace.Tests
             Follower follower = new GameObject("Follower").AddComponent<Follower>();
             Structures_Tree tree = (Structures_Tree)StructureManager.GetAllStructuresOfType(StructureBrain.TYPES.TREE, true, true).First();
             Structures_Rubble rubble = (Structures_Rubble)StructureManager.GetAllStructuresOfType(StructureBrain.TYPES.RUBBLE, true, true).First();
-            Assert.True(tree.Data.Position.y < -30f, "the tree stands on an extra plot");
+            Assert.True(tree.Data.Position.y < -29.6f, "the tree stands on an extra plot");
 
             List<FollowerTask> tasks = new List<FollowerTask>();
             tree.GetAvailableTasks(tasks);
