@@ -131,6 +131,28 @@ namespace EvenMoreSpace
         }
     }
 
+    /// <summary>
+    /// Swaps each matching instruction for a static call that takes the same stack, in place, so
+    /// its labels and exception blocks stay where they were.
+    /// </summary>
+    internal static class CallRedirect
+    {
+        internal static IEnumerable<CodeInstruction> Replace(IEnumerable<CodeInstruction> instructions,
+            Func<CodeInstruction, bool> matches, Type type, string method)
+        {
+            MethodInfo replacement = AccessTools.Method(type, method);
+            foreach (CodeInstruction instruction in instructions)
+            {
+                if (matches(instruction))
+                {
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = replacement;
+                }
+                yield return instruction;
+            }
+        }
+    }
+
     internal static class RanchInnerScanPatch
     {
         private static readonly MethodInfo RanchContainsFence = AccessTools.Method(typeof(Structures_Ranch), "ContainsFence");
@@ -138,30 +160,14 @@ namespace EvenMoreSpace
         private static readonly FieldInfo IndestructibleField = AccessTools.Field(typeof(StructureManager), "IndestructibleByRanchStructures");
 
         /// <summary>
-        /// The scan's fence, tile-list and indestructible-type look-ups go through the cached
-        /// versions; each replacement takes the same stack, so labels and blocks stay in place.
+        /// The scan's fence test, tile-list membership test and read of the indestructible types
+        /// go through RanchPerformanceState's cached versions.
         /// </summary>
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            foreach (CodeInstruction instruction in instructions)
-            {
-                if (instruction.Calls(RanchContainsFence))
-                {
-                    instruction.opcode = OpCodes.Call;
-                    instruction.operand = AccessTools.Method(typeof(RanchPerformanceState), "ContainsFence");
-                }
-                else if (instruction.Calls(TileListContains))
-                {
-                    instruction.opcode = OpCodes.Call;
-                    instruction.operand = AccessTools.Method(typeof(RanchPerformanceState), "ContainsTile");
-                }
-                else if (instruction.LoadsField(IndestructibleField))
-                {
-                    instruction.opcode = OpCodes.Call;
-                    instruction.operand = AccessTools.Method(typeof(RanchPerformanceState), "GetIndestructibleRanchStructures");
-                }
-                yield return instruction;
-            }
+            instructions = CallRedirect.Replace(instructions, i => i.Calls(RanchContainsFence), typeof(RanchPerformanceState), "ContainsFence");
+            instructions = CallRedirect.Replace(instructions, i => i.Calls(TileListContains), typeof(RanchPerformanceState), "ContainsTile");
+            return CallRedirect.Replace(instructions, i => i.LoadsField(IndestructibleField), typeof(RanchPerformanceState), "GetIndestructibleRanchStructures");
         }
     }
 
@@ -249,15 +255,7 @@ namespace EvenMoreSpace
         /// <summary>The availability loop reads the window's tiles in place of the whole grid.</summary>
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            foreach (CodeInstruction instruction in instructions)
-            {
-                if (instruction.LoadsField(GridField))
-                {
-                    instruction.opcode = OpCodes.Call;
-                    instruction.operand = AccessTools.Method(typeof(BuildModePerformanceState), "GetAvailabilityTiles");
-                }
-                yield return instruction;
-            }
+            return CallRedirect.Replace(instructions, i => i.LoadsField(GridField), typeof(BuildModePerformanceState), "GetAvailabilityTiles");
         }
     }
 
@@ -283,15 +281,7 @@ namespace EvenMoreSpace
 
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            foreach (CodeInstruction instruction in instructions)
-            {
-                if (instruction.Calls(MouseAndCameraStep))
-                {
-                    instruction.opcode = OpCodes.Call;
-                    instruction.operand = AccessTools.Method(typeof(BuildModePerformanceState), "RunMouseCameraStep");
-                }
-                yield return instruction;
-            }
+            return CallRedirect.Replace(instructions, i => i.Calls(MouseAndCameraStep), typeof(BuildModePerformanceState), "RunMouseCameraStep");
         }
     }
 

@@ -90,10 +90,9 @@ public class GameManager : MonoBehaviour
     /// <summary>For tests only: the stand-in has no store to ask.</summary>
     public static void SetMajorDlcOwnedForTest(bool owned) { _majorDlcOwned = owned; }
 
-    public bool InConversation { get; private set; }
-    public void OnConversationNew(bool letterbox, bool hideHud, PlayerFarming player) { InConversation = true; }
+    public void OnConversationNew(bool letterbox, bool hideHud, PlayerFarming player) { }
     public void OnConversationNext(GameObject target, float zoom) { }
-    public void OnConversationEnd(bool letterbox, bool showHud) { InConversation = false; }
+    public void OnConversationEnd(bool letterbox, bool showHud) { }
 }
 
 public class CameraManager : MonoBehaviour
@@ -107,10 +106,9 @@ public class CameraManager : MonoBehaviour
 public class AudioManager : MonoBehaviour
 {
     public static AudioManager Instance;
-    public bool BuildSnapshotEnabled;
     private void Awake() { Instance = this; }
     public void PlayOneShot(string path, Vector3 position) { }
-    public void SetBuildSnapshotEnabled(bool enabled) { BuildSnapshotEnabled = enabled; }
+    public void SetBuildSnapshotEnabled(bool enabled) { }
 }
 
 public class HUD_Manager : MonoBehaviour
@@ -176,9 +174,8 @@ public class Interaction_WolfBase : MonoBehaviour
 public class AstarPath : MonoBehaviour
 {
     public static AstarPath active;
-    public Bounds LastUpdatedBounds;
     private void Awake() { active = this; }
-    public void UpdateGraphs(Bounds bounds) { LastUpdatedBounds = bounds; }
+    public void UpdateGraphs(Bounds bounds) { }
 }
 
 // ---- Structures -------------------------------------------------------------------------------
@@ -218,7 +215,6 @@ public class StructureBrain
         FARM_PLOT = 8,
         RANCH = 9,
         RANCH_FENCE = 10,
-        DECORATION_STONE = 11,
         WOOLHAVEN_SMALL_STATUE_2 = 481,
     }
 
@@ -689,11 +685,9 @@ public class BaseRoomPiece
 public class BaseRoom : MonoBehaviour
 {
     public List<BaseRoomPiece> Pieces = new List<BaseRoomPiece>();
-    public int PathfindingUpdates;
 
     public void SetColliderAndUpdatePathfinding()
     {
-        PathfindingUpdates++;
         if (AstarPath.active != null && Pieces.Count > 0) AstarPath.active.UpdateGraphs(Pieces[0].Collider.bounds);
     }
 }
@@ -902,7 +896,6 @@ public class PlacementRegion : MonoBehaviour
     public TileGridTile CurrentTile;
     public bool IsPlacing;
     public bool PlaceRequested;
-    public bool CancelRequested;
     public GameObject LastPlacedObject;
     private List<Vector2Int> fenceableGridPositions = new List<Vector2Int>();
     private List<Vector2Int> touchingRanchGridPositions = new List<Vector2Int>();
@@ -1027,7 +1020,6 @@ public class PlacementRegion : MonoBehaviour
         PlacementPosition = origin;
         IsPlacing = true;
         PlaceRequested = false;
-        CancelRequested = false;
         UpdateFenceablePositions();
         PlaceTiles();
         StartCoroutine(PlaceObject());
@@ -1073,11 +1065,6 @@ public class PlacementRegion : MonoBehaviour
         {
             UpdateMouseAndCamera();
             UpdateTileAvailability();
-            if (CancelRequested)
-            {
-                IsPlacing = false;
-                break;
-            }
             if (PlaceRequested && CurrentTile != null && !CurrentTile.Occupied)
             {
                 StructuresData data = new StructuresData { Type = StructureType, Location = FollowerLocation.Base, Position = CurrentTile.WorldPosition, GridTilePosition = CurrentTile.Position };
@@ -1204,10 +1191,8 @@ namespace Spine
 {
     public class AnimationState
     {
-        public string Current;
-        public string Queued;
-        public void SetAnimation(int track, string animation, bool loop) { Current = animation; Queued = null; }
-        public void AddAnimation(int track, string animation, bool loop, float delay) { Queued = animation; }
+        public void SetAnimation(int track, string animation, bool loop) { }
+        public void AddAnimation(int track, string animation, bool loop, float delay) { }
     }
 }
 

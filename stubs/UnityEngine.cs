@@ -830,7 +830,6 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public float pixelsPerUnit { get; private set; }
         internal Vector2 pivotFraction;
@@ -838,7 +837,7 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
         {
-            return new Sprite { texture = texture, rect = rect, pivotFraction = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { rect = rect, pivotFraction = pivot, pixelsPerUnit = pixelsPerUnit };
         }
     }
 
@@ -932,10 +931,8 @@ namespace UnityEngine.U2D
     public sealed class SpriteShapeController : MonoBehaviour
     {
         public Spline spline = new Spline();
-        /// <summary>Counts bakes, so a host can see that the ground was rebuilt.</summary>
-        public int BakeCount;
         public void RefreshSpriteShape() { }
-        public void BakeMesh() { BakeCount++; }
+        public void BakeMesh() { }
 
         internal override Component CloneForInstantiate()
         {
