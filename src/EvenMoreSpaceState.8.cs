@@ -101,9 +101,7 @@ namespace EvenMoreSpace
 
         internal static string GetDlcFreeExpansionLabel()
         {
-            int steps = GetExtraSteps();
-            if (steps >= EvenMoreSpaceConfig.MaxExtraSteps.Value) return "Base Expansion Cairn (fully expanded)";
-            return "Expand the base (" + FormatPlotPrice(GetMoleCostForStep(null, steps), InventoryItem.ITEM_TYPE.LOG) + ")";
+            return "Expand the base (" + FormatPlotPrice(GetMoleCostForStep(null, GetExtraSteps()), InventoryItem.ITEM_TYPE.LOG) + ")";
         }
 
         private static void SetMoleVisibilityForLimit(Interaction_PurchaseLand interaction, bool limitReached)
