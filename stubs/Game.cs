@@ -373,15 +373,6 @@ public static class StructureManager
         }
     }
 
-    public static void MoveStructure(StructureBrain brain, Vector3 position)
-    {
-        if (PlacementRegion.Instance != null) PlacementRegion.Instance.RemoveStructureFromGrid(brain.Data);
-        brain.Data.Position = position;
-        brain.Data.GridTilePosition = PlacementRegion.ToGridPosition(position);
-        if (PlacementRegion.Instance != null) PlacementRegion.Instance.AddStructureToGrid(brain.Data);
-        OnStructureMoved?.Invoke();
-    }
-
     internal static void RaiseStructuresPlaced() { OnStructuresPlaced?.Invoke(); }
 
     public static void Clear()
