@@ -216,6 +216,13 @@ namespace EvenMoreSpace
                         BiomeBaseManager.Instance.UpdateGroundCol(_lastExpansionCollider);
                     }
                 }
+                catch
+                {
+                    // A pass that throws ends the routine, so the flag is freed for the next
+                    // request.
+                    _delayedVisualRepairScheduled = false;
+                    throw;
+                }
                 finally
                 {
                     // Frees the flag after the last pass. Early exits clear it themselves before
