@@ -208,11 +208,10 @@ namespace EvenMoreSpace
                 cameraTarget = new GameObject("EvenMoreSpace Expansion Camera Target");
                 cameraTarget.transform.position = GetExpansionCameraPosition(sourceCameraTarget != null ? sourceCameraTarget.transform.position : interaction.transform.position);
 
-                GameObject activeCameraTarget = cameraTarget;
-                if (activeCameraTarget != null && gameManager != null)
+                if (cameraTarget != null && gameManager != null)
                 {
                     gameManager.OnConversationNew(true, true, null);
-                    gameManager.OnConversationNext(activeCameraTarget, 15f);
+                    gameManager.OnConversationNext(cameraTarget, 15f);
                     conversationStarted = true;
                 }
 

@@ -99,7 +99,7 @@ namespace EvenMoreSpace
             StructureManager.OnStructureRemoved += BuildModePerformanceState.MarkGridDirty;
 
             Log.LogInfo("EvenMoreSpace (walled-plot edition) loaded with the " +
-                20.ToString() + "-plot preset.");
+                EvenMoreSpaceConfig.PresetPlotLimit + "-plot preset.");
             // Runs the first expansion check now instead of waiting for the first Update.
             RefreshExpansionRuntimePatches();
         }

@@ -527,7 +527,7 @@ namespace EvenMoreSpace
 
                 // Each unit of difference between height and PlotSceneryEdgeReach costs 10 points,
                 // so a difference of 5 or more adds nothing.
-                score += Mathf.Clamp(Mathf.RoundToInt((5f - Mathf.Abs(bounds.size.y - EvenMoreSpaceState.PlotSceneryEdgeReach)) * 10f), 0, 50);
+                score += Mathf.Clamp(Mathf.RoundToInt((5f - Mathf.Abs(bounds.size.y - PlotSceneryEdgeReach)) * 10f), 0, 50);
 
                 if (best == null || score > bestScore)
                 {
@@ -651,7 +651,7 @@ namespace EvenMoreSpace
                 return path;
             }
 
-            double radius = EvenMoreSpaceConfig.PlotEdgeSmoothing.Value * 1000f;
+            double radius = EvenMoreSpaceConfig.PlotEdgeSmoothing.Value * ClipperScale;
             if (radius <= 0.0)
             {
                 // A smoothing value of zero or less skips the offsets and only cleans the path. A
@@ -705,8 +705,8 @@ namespace EvenMoreSpace
             for (int i = 0; i < points.Length; i++)
             {
                 path.Add(new IntPoint(
-                    (long)Math.Round((double)(points[i].x * 1000f)),
-                    (long)Math.Round((double)(points[i].y * 1000f))));
+                    (long)Math.Round(points[i].x * ClipperScale),
+                    (long)Math.Round(points[i].y * ClipperScale)));
             }
             return path;
         }
@@ -716,7 +716,7 @@ namespace EvenMoreSpace
             var points = new Vector2[path.Count];
             for (int i = 0; i < path.Count; i++)
             {
-                points[i] = new Vector2(path[i].X / 1000f, path[i].Y / 1000f);
+                points[i] = new Vector2(path[i].X / ClipperScale, path[i].Y / ClipperScale);
             }
             return points;
         }

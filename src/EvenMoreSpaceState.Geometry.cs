@@ -284,7 +284,7 @@ namespace EvenMoreSpace
 
                 // Each generated plot must have its centre inside the new outline. A plot that did
                 // not join the union, and so fell outside the largest island, fails validation.
-                Vector2 centreLocal = (Vector2)collider.transform.InverseTransformPoint(segmentBounds.center);
+                Vector2 centreLocal = collider.transform.InverseTransformPoint(segmentBounds.center);
                 if (!IsPointInPolygon(centreLocal, basePath))
                 {
                     EvenMoreSpacePlugin.Log.LogError("DLC-free boundary validation rejected generated segment " + step + ".");

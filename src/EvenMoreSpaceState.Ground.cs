@@ -133,11 +133,11 @@ namespace EvenMoreSpace
             {
                 // Older saves without a revision are repopulated from step 1. The counter is reset
                 // once and the revision is stamped, so this only happens one time.
-                if (GetPopulationRevision() < 1)
+                if (GetPopulationRevision() < DlcFreePopulationRevision)
                 {
                     populated = 0;
                     SetPopulatedSteps(0);
-                    SetPopulationRevision(1);
+                    SetPopulationRevision(DlcFreePopulationRevision);
                 }
                 for (int step = populated + 1; step <= desired; step++)
                 {
@@ -379,7 +379,7 @@ namespace EvenMoreSpace
         {
             Spline spline = controller.spline;
             List<Bounds> connectorCorridors = suppressConnectorBorders
-                ? GetConnectorCorridors(controller.transform, 6f, 6f)
+                ? GetConnectorCorridors(controller.transform, ConnectorClearWidth, ConnectorClearHeight)
                 : new List<Bounds>();
             int suppressedBorderPoints = 0;
             // The spline is rebuilt from scratch as a closed, linear outline. Sprite, corner and

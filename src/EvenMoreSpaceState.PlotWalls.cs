@@ -51,8 +51,8 @@ namespace EvenMoreSpace
             // Two corridor sets are built. The tight one (6 by 6) tests the single placed point of
             // a wall. The wider margins (9 by 16) test a backdrop sprite's whole footprint,
             // because large scenery can reach into a walkway from further away.
-            List<Bounds> corridors = GetConnectorCorridors(target.transform, 6f, 6f);
-            List<Bounds> corridorMargins = GetConnectorCorridors(target.transform, 9f, 16f);
+            List<Bounds> corridors = GetConnectorCorridors(target.transform, ConnectorClearWidth, ConnectorClearHeight);
+            List<Bounds> corridorMargins = GetConnectorCorridors(target.transform, ConnectorApproachWidth, ConnectorApproachHeight);
 
             // Work out, once, whether the vanilla backdrop leans to one side of the plots, so an empty half can
             // be mirrored onto from the other.
@@ -267,7 +267,7 @@ namespace EvenMoreSpace
             // The margin adds 16 units on each side. For example, a 40 by 20 segment gives a 72 by
             // 52 search area; the z size is kept at least 1.
             Bounds sourceMargin = new Bounds(sourceSegment.center,
-                new Vector3(sourceSegment.size.x + 32f, sourceSegment.size.y + 32f, Mathf.Max(1f, sourceSegment.size.z)));
+                new Vector3(sourceSegment.size.x + 2f * PlotBackdropReach, sourceSegment.size.y + 2f * PlotBackdropReach, Mathf.Max(1f, sourceSegment.size.z)));
             if (!ContainsPlotPoint(sourceMargin, footCentre))
             {
                 return false;
@@ -340,7 +340,7 @@ namespace EvenMoreSpace
             }
             // Collider paths are in local space, so the world point is brought into the collider's
             // frame with z dropped.
-            Vector2 point = (Vector2)roomCollider.transform.InverseTransformPoint(new Vector3(world.x, world.y, 0f));
+            Vector2 point = roomCollider.transform.InverseTransformPoint(new Vector3(world.x, world.y, 0f));
             for (int path = 0; path < roomCollider.pathCount; path++)
             {
                 // A point inside any path counts as walkable.
@@ -389,7 +389,7 @@ namespace EvenMoreSpace
                 return true;
             }
             Bounds bounds = source.bounds;
-            if (bounds.size.x > 6f || bounds.size.y > 6f)
+            if (bounds.size.x > InteriorBackdropMaxSize || bounds.size.y > InteriorBackdropMaxSize)
             {
                 return false;
             }
@@ -439,11 +439,11 @@ namespace EvenMoreSpace
             }
             // One side must have at least twice the other's count plus 8. For example, 3 on the
             // left needs 14 or more on the right; zero on both sides never mirrors.
-            if (right >= left * 2 + 8)
+            if (right >= left * 2 + BackdropMirrorMargin)
             {
                 sourceSign = 1f;
             }
-            else if (left >= right * 2 + 8)
+            else if (left >= right * 2 + BackdropMirrorMargin)
             {
                 sourceSign = -1f;
             }

@@ -29,8 +29,8 @@ namespace EvenMoreSpace
 
             // Two corridor sizes are built around each connector: a wide one that collects
             // candidates and a narrow one that limits edge wall art.
-            List<Bounds> corridors = GetConnectorCorridors(target.transform, 9.0f, 16.0f);
-            List<Bounds> protectedCorridors = GetConnectorCorridors(target.transform, 6.0f, 6.0f);
+            List<Bounds> corridors = GetConnectorCorridors(target.transform, ConnectorApproachWidth, ConnectorApproachHeight);
+            List<Bounds> protectedCorridors = GetConnectorCorridors(target.transform, ConnectorClearWidth, ConnectorClearHeight);
             if (corridors.Count == 0)
             {
                 return;
@@ -275,7 +275,7 @@ namespace EvenMoreSpace
                 // widened by that reach plus 2 on each axis. For example, a 2x3 resource expands a
                 // 9x16 corridor to 14x21, because Bounds.Expand adds the full amount to the size.
                 float boundsReach = Mathf.Max(1.0f,
-                    Mathf.Max((float)resource.Data.Bounds.x, (float)resource.Data.Bounds.y));
+                    Mathf.Max(resource.Data.Bounds.x, resource.Data.Bounds.y));
                 bool inBridgeFootprint = false;
                 for (int corridorIndex = 0; corridorIndex < corridors.Count; corridorIndex++)
                 {
@@ -695,9 +695,9 @@ namespace EvenMoreSpace
             return IsPointInPolygon(target.InverseTransformPoint(position), localPath);
         }
 
-        private static EvenMoreSpaceState.SpriteShapePointSnapshot GetNearestOriginalPointStyle(Vector2 point)
+        private static SpriteShapePointSnapshot GetNearestOriginalPointStyle(Vector2 point)
         {
-            EvenMoreSpaceState.SpriteShapePointSnapshot fallback = new EvenMoreSpaceState.SpriteShapePointSnapshot
+            SpriteShapePointSnapshot fallback = new SpriteShapePointSnapshot
             {
                 Height = 1.0f,
                 SpriteIndex = 0,

@@ -25,7 +25,7 @@ namespace EvenMoreSpace
         private const float InteriorBackdropMaxSize = 6f;
         private const string ConnectorBridgeRootName = "EvenMoreSpace Connector Bridges";
         private const string WoolhavenHoopRootPrefix = "Hoop_Pillar_Symbol_1";
-        private const long ClipperScale = 1000;
+        private const float ClipperScale = 1000f;
         private const float SegmentJoinOverlap = 0.35f;
         private const float ConnectorClearWidth = 6f;
         private const float ConnectorClearHeight = 6f;
