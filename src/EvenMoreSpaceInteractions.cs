@@ -147,10 +147,10 @@ namespace EvenMoreSpace
                 yield break;
             }
 
-            InventoryItem.ITEM_TYPE privateCostType = GetPrivateCostType(interaction);
+            InventoryItem.ITEM_TYPE costType = GetPrivateCostType(interaction);
             int moleCost = GetMoleCostForStep(interaction, oldSteps);
 
-            if (moleCost > 0 && Inventory.GetItemQuantity(privateCostType) < moleCost)
+            if (moleCost > 0 && Inventory.GetItemQuantity(costType) < moleCost)
             {
                 ShakePlayer(state);
                 yield break;
@@ -222,16 +222,16 @@ namespace EvenMoreSpace
                 if (CameraManager.instance != null)
                     CameraManager.instance.ShakeCameraForDuration(0.4f, 0.55f, 2f, true);
 
-                // Here "committed" means only that the cost was taken, and it decides the refund.
-                // rebuildCommitted tracks the saved step count.
-                bool committed = false;
+                // "charged" means the cost was taken and decides the refund; rebuildCommitted
+                // tracks the saved step count.
+                bool charged = false;
                 Exception commitException = null;
                 try
                 {
                     if (moleCost > 0)
                     {
-                        Inventory.ChangeItemQuantity(privateCostType, -moleCost, 0);
-                        committed = true;
+                        Inventory.ChangeItemQuantity(costType, -moleCost, 0);
+                        charged = true;
                     }
 
                     SetExtraSteps(targetSteps);
@@ -248,8 +248,8 @@ namespace EvenMoreSpace
                 // the outer finally also restores the geometry.
                 if (commitException != null)
                 {
-                    if (committed)
-                        Inventory.ChangeItemQuantity(privateCostType, moleCost, 0);
+                    if (charged)
+                        Inventory.ChangeItemQuantity(costType, moleCost, 0);
                     SetExtraSteps(oldSteps);
                     rebuildCommitted = false;
                     ShakePlayer(state);

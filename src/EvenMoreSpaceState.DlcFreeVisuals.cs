@@ -110,16 +110,16 @@ namespace EvenMoreSpace
             // base ground renderer was found.
             var sortingOrder = baseGround != null ? baseGround.sortingOrder - 1 : -20;
 
-            for (int variant = 1; variant <= extra; variant++)
+            for (int step = 1; step <= extra; step++)
             {
                 Vector2[] extensionPath;
                 Bounds extensionBounds;
-                if (!TryGetTranslatedSegmentPath(variant, collider.transform, out extensionPath, out extensionBounds))
+                if (!TryGetTranslatedSegmentPath(step, collider.transform, out extensionPath, out extensionBounds))
                 {
                     continue;
                 }
 
-                var groundObject = new GameObject("EvenMoreSpace base extension ground " + variant);
+                var groundObject = new GameObject("EvenMoreSpace base extension ground " + step);
                 // The world position is kept on parenting, then set to the segment's world-space
                 // bounds centre.
                 groundObject.transform.SetParent(_groundRoot.transform, true);

@@ -896,13 +896,13 @@ namespace EvenMoreSpace
             target.pathCount = source.pathCount;
             for (var pathIndex = 0; pathIndex < source.pathCount; pathIndex++)
             {
-                var worldPoints = source.GetPath(pathIndex);
-                var localPoints = new Vector2[worldPoints.Length];
-                for (var i = 0; i < worldPoints.Length; i++)
+                var sourcePoints = source.GetPath(pathIndex);
+                var localPoints = new Vector2[sourcePoints.Length];
+                for (var i = 0; i < sourcePoints.Length; i++)
                 {
                     // The points are local to the source collider. They are carried through world
                     // space so the placement collider matches even when its transform differs.
-                    localPoints[i] = target.transform.InverseTransformPoint(source.transform.TransformPoint(worldPoints[i]));
+                    localPoints[i] = target.transform.InverseTransformPoint(source.transform.TransformPoint(sourcePoints[i]));
                 }
                 target.SetPath(pathIndex, localPoints);
             }

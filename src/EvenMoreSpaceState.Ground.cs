@@ -256,35 +256,35 @@ namespace EvenMoreSpace
             // A temporary trigger collider shaped like the segment limits where weeds and rubble
             // spawn. It is parented to the region so the translated path lines up with that
             // region's space.
-            GameObject sourceObject = new GameObject("EvenMoreSpace Segment Population Mask");
+            GameObject maskObject = new GameObject("EvenMoreSpace Segment Population Mask");
             try
             {
-                sourceObject.transform.SetParent(region.transform, false);
-                PolygonCollider2D sourceCollider = sourceObject.AddComponent<PolygonCollider2D>();
-                if (!TryGetTranslatedSegmentPath(step, sourceObject.transform, out Vector2[] sourcePath, out Bounds _))
+                maskObject.transform.SetParent(region.transform, false);
+                PolygonCollider2D maskCollider = maskObject.AddComponent<PolygonCollider2D>();
+                if (!TryGetTranslatedSegmentPath(step, maskObject.transform, out Vector2[] maskPath, out Bounds _))
                 {
                     return false;
                 }
-                sourceCollider.pathCount = 1;
-                sourceCollider.SetPath(0, sourcePath);
-                sourceCollider.isTrigger = true;
+                maskCollider.pathCount = 1;
+                maskCollider.SetPath(0, maskPath);
+                maskCollider.isTrigger = true;
 
                 // Segments mapped to any slot other than the first get 75% of the configured weed
                 // count.
-                float factionScale = slotIndex == 0 ? 1f : 0.75f;
+                float weedScale = slotIndex == 0 ? 1f : 0.75f;
                 int extraWeedCount = EvenMoreSpaceConfig.ExtraSegmentWeedCount.Value;
                 if (extraWeedCount > 0)
                 {
                     // Random.Range with ints excludes the maximum, so the maximum is at least
                     // minimum + 1. For example, a count of 10 at 0.75 gives a minimum of 6 and a
                     // maximum of 10, so 6 to 9 weeds spawn.
-                    int weedMinimum = Mathf.Max(1, Mathf.RoundToInt(extraWeedCount * 0.8f * factionScale));
-                    int weedMaximum = Mathf.Max(weedMinimum + 1, Mathf.RoundToInt(extraWeedCount * 1.2f * factionScale) + 1);
-                    StructureManager.CreateWeeds(FollowerLocation.Base, new List<Structures_PlacementRegion> { PlacementRegion.Instance.structureBrain }, sourceCollider, UnityEngine.Random.Range(weedMinimum, weedMaximum));
+                    int weedMinimum = Mathf.Max(1, Mathf.RoundToInt(extraWeedCount * 0.8f * weedScale));
+                    int weedMaximum = Mathf.Max(weedMinimum + 1, Mathf.RoundToInt(extraWeedCount * 1.2f * weedScale) + 1);
+                    StructureManager.CreateWeeds(FollowerLocation.Base, new List<Structures_PlacementRegion> { PlacementRegion.Instance.structureBrain }, maskCollider, UnityEngine.Random.Range(weedMinimum, weedMaximum));
                 }
                 if (slots[slotIndex].ResourcesToPlace != null)
                 {
-                    StructureManager.PlaceRubble(FollowerLocation.Base, slots[slotIndex].ResourcesToPlace, PlacementRegion.Instance.structureBrain, sourceCollider);
+                    StructureManager.PlaceRubble(FollowerLocation.Base, slots[slotIndex].ResourcesToPlace, PlacementRegion.Instance.structureBrain, maskCollider);
                 }
                 EvenMoreSpacePlugin.Log.LogInfo("Populated extra Woolhaven segment " + step + " with vanilla weeds and rubble.");
                 return true;
@@ -298,7 +298,7 @@ namespace EvenMoreSpace
             {
                 // Runs on every exit path. Destroy is deferred to the end of the frame, so the
                 // mask still exists for the spawn calls above.
-                UnityEngine.Object.Destroy(sourceObject);
+                UnityEngine.Object.Destroy(maskObject);
             }
         }
 

@@ -96,7 +96,7 @@ namespace EvenMoreSpace
                 // Shifts anything from the source land onto the translated plot. For example, a
                 // source land centred at (10, 0) and a translated segment centred at (40, 5) give
                 // an offset of (30, 5).
-                Vector3 walkableToSpaceOffset = sourceSegment.center - sourceLandBounds.center;
+                Vector3 landToPlotOffset = sourceSegment.center - sourceLandBounds.center;
                 SpriteRenderer[] sourceRenderers = slot.Land.GetComponentsInChildren<SpriteRenderer>(true);
                 for (int rendererIndex = 0; rendererIndex < sourceRenderers.Length; rendererIndex++)
                 {
@@ -115,22 +115,22 @@ namespace EvenMoreSpace
 
                     // This is the clone's placed world position, and the tight corridor test below
                     // uses it.
-                    Vector3 bridgeOffset = source.transform.position + walkableToSpaceOffset;
+                    Vector3 placedPosition = source.transform.position + landToPlotOffset;
                     // Walls that would land inside a connector corridor are skipped.
-                    if (!isBackdropClone && IsInsideAnyCorridor(bridgeOffset, corridors))
+                    if (!isBackdropClone && IsInsideAnyCorridor(placedPosition, corridors))
                     {
                         continue;
                     }
 
                     // A backdrop object whose footprint reaches into a corridor margin would show up in the walkway
                     // even though its centre is outside it.
-                    if (isBackdropClone && OverlapsAnyCorridor(source.bounds, walkableToSpaceOffset, corridorMargins))
+                    if (isBackdropClone && OverlapsAnyCorridor(source.bounds, landToPlotOffset, corridorMargins))
                     {
                         continue;
                     }
 
                     // Backdrop scenery is kept off walkable ground.
-                    if (isBackdropClone && LandsOnWalkableGround(target, source.bounds, walkableToSpaceOffset))
+                    if (isBackdropClone && LandsOnWalkableGround(target, source.bounds, landToPlotOffset))
                     {
                         continue;
                     }
@@ -138,13 +138,13 @@ namespace EvenMoreSpace
                     // Inside the horizontal span of the source plots, only small plant-like
                     // sprites may be placed. This test needs havePlotSpan, because plotSpan is
                     // meaningless without it.
-                    if (isBackdropClone && havePlotSpan && !IsBackdropAllowedHere(source, source.bounds.center.x + walkableToSpaceOffset.x, plotSpan))
+                    if (isBackdropClone && havePlotSpan && !IsBackdropAllowedHere(source, source.bounds.center.x + landToPlotOffset.x, plotSpan))
                     {
                         continue;
                     }
 
                     // Larger backdrop pieces must not cover walkable ground at their placed position.
-                    if (isBackdropClone && CoversWalkableGround(target, new Bounds(source.bounds.center + walkableToSpaceOffset, source.bounds.size)))
+                    if (isBackdropClone && CoversWalkableGround(target, new Bounds(source.bounds.center + landToPlotOffset, source.bounds.size)))
                     {
                         continue;
                     }
@@ -152,7 +152,7 @@ namespace EvenMoreSpace
                     // Names carry the step and renderer index, so each clone within one build is
                     // distinct and traceable to its source.
                     string cloneName = (isWall ? "EvenMoreSpace plot wall " : "EvenMoreSpace plot backdrop ") + step + " " + rendererIndex;
-                    CreateSpriteVisual(source, source.transform.position + walkableToSpaceOffset,
+                    CreateSpriteVisual(source, source.transform.position + landToPlotOffset,
                         _plotWallRoot.transform,
                         cloneName);
                     // Records the source path relative to the land. A sprite copied on several
@@ -172,7 +172,7 @@ namespace EvenMoreSpace
                         {
                             Vector3 mirroredPosition;
                             Bounds mirroredBounds;
-                            if (TryMirrorPlotBackdrop(source, source.transform.position + walkableToSpaceOffset,
+                            if (TryMirrorPlotBackdrop(source, source.transform.position + landToPlotOffset,
                                     backdropAxisX, backdropSourceSign,
                                     out mirroredPosition, out mirroredBounds) &&
                                 !OverlapsAnyCorridor(mirroredBounds, Vector3.zero, corridorMargins) &&
@@ -520,12 +520,12 @@ namespace EvenMoreSpace
         {
             Vector2 min = new Vector2(sourceBounds.min.x + offset.x, sourceBounds.min.y + offset.y);
             Vector2 max = new Vector2(sourceBounds.max.x + offset.x, sourceBounds.max.y + offset.y);
-            for (int corridor = 0; corridor < corridors.Count; corridor++)
+            for (int i = 0; i < corridors.Count; i++)
             {
-                Bounds room = corridors[corridor];
+                Bounds corridor = corridors[i];
                 // This is an axis-aligned overlap test in x and y, and mere touching counts as
                 // overlap.
-                if (max.x < room.min.x || min.x > room.max.x || max.y < room.min.y || min.y > room.max.y)
+                if (max.x < corridor.min.x || min.x > corridor.max.x || max.y < corridor.min.y || min.y > corridor.max.y)
                 {
                     continue;
                 }
@@ -650,39 +650,39 @@ namespace EvenMoreSpace
             for (int step = 1; step <= extraSteps; step += 3)
             {
                 Vector2[] translatedPath;
-                Bounds sourceBounds2;
-                if (!TryGetTranslatedSegmentPath(step, target.transform, out translatedPath, out sourceBounds2))
+                Bounds plotBounds;
+                if (!TryGetTranslatedSegmentPath(step, target.transform, out translatedPath, out plotBounds))
                 {
                     continue;
                 }
                 // Each copy is anchored to the top edge of its translated plot.
-                Vector3 targetBridgeAnchor = new Vector3(sourceBounds2.center.x, sourceBounds2.max.y, sourceBounds.center.z);
+                Vector3 targetBridgeAnchor = new Vector3(plotBounds.center.x, plotBounds.max.y, sourceBounds.center.z);
                 Vector3 bridgeOffset = targetBridgeAnchor - sourceAnchor;
                 for (int rendererIndex = 0; rendererIndex < sourceVisuals.Length; rendererIndex++)
                 {
-                    SpriteRenderer present = sourceVisuals[rendererIndex];
-                    if (present == null || present.sprite == null)
+                    SpriteRenderer sourceVisual = sourceVisuals[rendererIndex];
+                    if (sourceVisual == null || sourceVisual.sprite == null)
                     {
                         continue;
                     }
-                    string sourcePath = GetTransformPath(present.transform, sourceLand.transform).ToLowerInvariant();
+                    string sourcePath = GetTransformPath(sourceVisual.transform, sourceLand.transform).ToLowerInvariant();
                     if (!IsConnectorTrimPath(sourcePath))
                     {
                         continue;
                     }
                     // Only small trim pieces are copied.
-                    Bounds visualBounds = present.bounds;
+                    Bounds visualBounds = sourceVisual.bounds;
                     if (visualBounds.size.x > 20f || visualBounds.size.y > 20f)
                     {
                         continue;
                     }
-                    SpriteRenderer clone = CreateSpriteVisual(present,
-                        present.transform.position + bridgeOffset,
+                    SpriteRenderer clone = CreateSpriteVisual(sourceVisual,
+                        sourceVisual.transform.position + bridgeOffset,
                         _connectorBridgeRoot.transform,
                         "EvenMoreSpace connector " + ((step - 1) / 3 + 1) + " " + rendererIndex);
                     // Drawn two orders above the source so the trim sits over the ground it is
                     // laid on.
-                    clone.sortingOrder = present.sortingOrder + 2;
+                    clone.sortingOrder = sourceVisual.sortingOrder + 2;
                     duplicates++;
                 }
             }

@@ -249,9 +249,9 @@ namespace EvenMoreSpace
             };
 
             List<StructureBrain> bridgeResources = new List<StructureBrain>();
-            for (int type = 0; type < resourceTypes.Length; type++)
+            for (int typeIndex = 0; typeIndex < resourceTypes.Length; typeIndex++)
             {
-                List<StructureBrain> ofType = StructureManager.GetAllStructuresOfType(resourceTypes[type], false, true);
+                List<StructureBrain> ofType = StructureManager.GetAllStructuresOfType(resourceTypes[typeIndex], false, true);
                 if (ofType != null)
                 {
                     bridgeResources.AddRange(ofType);
@@ -260,9 +260,9 @@ namespace EvenMoreSpace
 
             int removed = 0;
             HashSet<int> removedIds = new HashSet<int>();
-            for (int found = 0; found < bridgeResources.Count; found++)
+            for (int resourceIndex = 0; resourceIndex < bridgeResources.Count; resourceIndex++)
             {
-                StructureBrain resource = bridgeResources[found];
+                StructureBrain resource = bridgeResources[resourceIndex];
                 // Only resources in the base count. An ID seen twice across the type lists is
                 // removed once.
                 if (resource == null || resource.Data == null || resource.Data.Location != FollowerLocation.Base ||

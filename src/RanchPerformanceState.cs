@@ -173,8 +173,8 @@ namespace EvenMoreSpace
             float span = Mathf.Abs(result.x) + Mathf.Abs(result.y);
             if (span <= limit) return;
 
-            float halfChebyshev = limit * 0.5f;
-            result = new Vector2(-halfChebyshev, halfChebyshev);
+            float halfLimit = limit * 0.5f;
+            result = new Vector2(-halfLimit, halfLimit);
         }
 
         /// <summary>
